@@ -16,7 +16,7 @@ namespace BountyHunt
     // о нём объявляется всему серверу и он отмечается на карте. Убить и выжить — награда.
     internal static class Hunt
     {
-        static readonly Random Rng = new Random();
+        static readonly System.Random Rng = new System.Random();
         static HuntState _state;
         static string _path;
         static double _lastNearAt;
@@ -73,6 +73,7 @@ namespace BountyHunt
             _path = Path.Combine(config, name + ".hunt");
             _state = File.Exists(_path) ? HuntState.Parse(File.ReadAllText(_path)) : new HuntState();
             var now = World.Now;
+            foreach (var r in _state.Restores) r.After = RealClock.FromWorld(r.After, now, RealClock.Now);
             // Если интервал в конфиге сократили, слишком далёкое расписание переносится ближе.
             if (_state.NextAt <= 0 || _state.NextAt > now + Plugin.IntervalHours.Value * 3600.0 + 60)
             {

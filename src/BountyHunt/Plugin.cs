@@ -159,7 +159,7 @@ namespace BountyHunt
                         Log.LogInfo("Охота: имя над главарём не показывается у приручаемых существ: " + string.Join(", ", unnameable) + ".");
                     Log.LogInfo("Охота: в каталоге " + Targets.Count + " целей.");
                 }
-                Hunt.CheckCommand();
+                AdminChannel.CheckFile(Guid, "Охота", Hunt.Handle);
                 Hunt.Tick();
             }
             catch (Exception e)

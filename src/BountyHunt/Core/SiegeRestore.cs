@@ -6,7 +6,8 @@ namespace BountyHunt.Core
     public sealed class SiegeRestore
     {
         /// <summary>
-        /// Game time before which the camp is not reset.
+        /// Real UTC time (RealClock seconds) before which the camp is not reset; a world-clock
+        /// time from an older save is converted when the state is loaded.
         /// </summary>
         public double After;
         public double X;

@@ -237,7 +237,4 @@ namespace Elralix.Zones
             return p != null ? p.name : zdo.GetPrefab().ToString();
         }
     }
-
-    // Classification result of a zone; Keep > Wait > None.
-    public enum ZoneBlock { None, Wait, Keep }
 }
