@@ -34,23 +34,29 @@ namespace BountyHunt.Tests
 
         public string Run(string line) => Server.Run(line);
 
-        public void Restart()
+        // Quit and start again; without the saved world, as after a rollback.
+        public void Restart(bool keepWorld = true)
         {
             Run("quit");
+            if (!keepWorld) File.Delete(Path.Combine(Dir, "worlds", _world + ".txt"));
             Server = new Server(Dir, _world);
         }
+
+        public void Move(string name, UnityEngine.Vector3 to) =>
+            Run(FormattableString.Invariant($"move {name} {to.x} {to.z}"));
+
+        public long PlayerId(string name) => Server.Character(name).GetLong(ZDOVars.s_playerID);
 
         public string Log => string.Join("\n", ManualLogSource.Entries);
         public string Shown => string.Join("\n", ZRoutedRpc.instance.Shown);
 
-        // A line written to the command file; the reply that the plug-in logs for it.
+        // A line written to the command file; what the plug-in logs from then on, its reply among it.
         public string Command(string line)
         {
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "elralix.BountyHunt.command"), line);
             var from = ManualLogSource.Entries.Count;
             Run("wait 1");
-            var entries = ManualLogSource.Entries.Skip(from).ToList();
-            return entries[entries.FindIndex(e => e.Contains("команда «")) + 1];
+            return string.Join("\n", ManualLogSource.Entries.Skip(from).SkipWhile(e => !e.Contains("команда «")).Skip(1));
         }
 
         public List<ZDO> Tagged(string prefix) =>
