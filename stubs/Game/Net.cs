@@ -30,9 +30,9 @@ public sealed class ZNetPeer
     public ZDOID m_characterID = ZDOID.None;
     public ZRpc m_rpc = new ZRpc();
     public ZSocket m_socket;
-    public bool m_ready = true;
 
-    public bool IsReady() => m_ready;
+    // Peers here are connected and past the handshake.
+    public bool IsReady() => true;
 }
 
 public sealed class ZSocket

@@ -12,8 +12,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     public struct Quaternion
@@ -47,30 +45,19 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
     }
 
-    public class Component
-    {
-        public string name = "";
-        public GameObject gameObject;
-    }
-
-    public class MonoBehaviour : Component
+    public class MonoBehaviour
     {
     }
 
     public sealed class GameObject
     {
         public string name;
-        readonly List<Component> _components = new List<Component>();
+        readonly List<MonoBehaviour> _components;
 
-        public GameObject(string name, params Component[] components)
+        public GameObject(string name, params MonoBehaviour[] components)
         {
             this.name = name;
-            foreach (var c in components)
-            {
-                c.gameObject = this;
-                c.name = name;
-                _components.Add(c);
-            }
+            _components = new List<MonoBehaviour>(components);
         }
 
         public T GetComponent<T>() where T : class

@@ -65,7 +65,6 @@ public sealed class ZDO
         ZDOMan.instance?.Refile(this, from);
     }
 
-    public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) => _rotation = rotation;
     public int GetPrefab() => _prefab;
     public void SetPrefab(int prefab) => _prefab = prefab;
@@ -97,7 +96,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => x * 65536 + y;
-    public override string ToString() => x + "," + y;
 }
 
 public struct SimulationDistance

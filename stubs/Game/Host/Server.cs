@@ -17,6 +17,7 @@ namespace Host
         const float Reach = 30f;
         const string AdminRpc = "Elralix_Admin";
         const string AdminReplyRpc = "Elralix_AdminReply";
+        static readonly string[] PlayerVerbs = { "move", "hit", "kill", "die", "build", "leave", "admin" };
         static readonly string[] Creatures =
         {
             "Boar", "Neck", "Troll", "Greydwarf_Elite", "Draugr_Elite", "Draugr", "Fenring", "Wolf",
@@ -101,8 +102,7 @@ namespace Host
             var f = (line ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (f.Length == 0) return "";
             var verb = f[0].ToLowerInvariant();
-            if (verb != "join" && verb != "key" && verb != "wait" && verb != "quit" && f.Length > 1 && Peer(f[1]) == null)
-                return "нет игрока " + f[1];
+            if (PlayerVerbs.Contains(verb) && f.Length > 1 && Peer(f[1]) == null) return "нет игрока " + f[1];
             try
             {
                 switch (verb)
