@@ -90,7 +90,7 @@ namespace Host
                         var zone = new Vector2s(at.x + dx, at.y + dy);
                         var rebuilt = ZoneSystem.instance.m_locationInstances.TryGetValue(zone, out var li) && !li.m_placed;
                         if (ZoneSystem.instance.GenerateZone(zone) && rebuilt)
-                            Console.WriteLine($"[мир] {li.m_location.m_prefabName} в {Place(li.m_position)} построен заново.");
+                            Console.WriteLine($"[мир] {li.m_location.m_prefabName} в {Place(li.m_position)} построен.");
                     }
             }
             foreach (var plugin in _plugins) Call(plugin, "Update");
