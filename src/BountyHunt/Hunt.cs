@@ -521,8 +521,10 @@ namespace BountyHunt
                 Restores = _state.Restores,
             };
             // Per-event memory fields are reset together with the state. A stale _lastNearAt or
-            // _struck would otherwise make a new quarry look fought over.
+            // _struck would otherwise make a new quarry look fought over, and a stale character
+            // id would count a death between events as a death in this one.
             _lastNearAt = 0;
+            LastCharacter.Clear();
             _struck = false;
             _woundLogged = false;
             _nextPing = 0;
@@ -825,6 +827,7 @@ namespace BountyHunt
                 LastStart = start,
             };
             _lastNearAt = 0;
+            LastCharacter.Clear();
             _lastStrikeAt = 0;
             _strikePrint = Single.NaN;
             _nextSiegePing = 0;

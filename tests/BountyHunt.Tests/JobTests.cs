@@ -75,6 +75,14 @@ namespace BountyHunt.Tests
             var chronicle = File.ReadAllLines(Path.Combine(Paths.ConfigPath, "elralix.Chronicle", "W.txt"));
             Assert.EndsWith($"\thunt\tBoar\tvictory\t{ann} Ann", Assert.Single(chronicle));
             Assert.Contains("охоты нет; следующая через 360 мин", g.Command("status"));
+            // A death between two hunts forfeits nothing in the next one.
+            g.Run("die Ann");
+            g.Command("start Ann");
+            g.Move("Ann", Assert.Single(g.Tagged("L")).GetPosition());
+            g.Run("wait 2");
+            g.Run("kill Ann 1");
+            g.Run("wait 2");
+            Assert.Equal(2, ExternalRewards.Queued.Count(q => q.StartsWith(ann + " meadows_chest ")));
         }
 
         [Fact]
