@@ -685,9 +685,8 @@ namespace BountyHunt
         {
             var min = Mathf.Max(50f, Plugin.SiegeMinDistance.Value);
             var max = Mathf.Max(min + 50, Plugin.SiegeMaxDistance.Value);
-            // The 5 here matches SiegeTier. Random sieges wait until that tier is open, but a
-            // forced siege skips this check.
-            if (!_forceSiege && HuntPlanner.OpenTier(new HashSet<string>(ZoneSystem.instance.GetGlobalKeys())) < 5) { Wait(now, 60.0, "Равнины ещё не открыты — осады нет"); return false; }
+            // Random sieges wait until SiegeTier is open, but a forced siege skips this check.
+            if (!_forceSiege && HuntPlanner.OpenTier(new HashSet<string>(ZoneSystem.instance.GetGlobalKeys())) < SiegeTier) { Wait(now, 60.0, "Равнины ещё не открыты — осады нет"); return false; }
             var camps = Camps();
             if (camps.Count == 0) { Wait(now, 300.0, "в мире нет лагерей " + Plugin.SiegeLocations.Value); return false; }
             foreach (var player in players.OrderBy(_ => Rng.Next()).Take(3))
@@ -812,7 +811,7 @@ namespace BountyHunt
             {
                 NextAt = _state.NextAt,
                 Active = true,
-                Kind = "siege",
+                Kind = HuntState.SiegeKind,
                 Name = campName,
                 Leader = camp.Location,
                 Location = camp.Location,
@@ -838,7 +837,7 @@ namespace BountyHunt
             Plugin.Log.LogInfo($"Охота: осада «{campName}» ({camp.Location}) в {Round(camp.Pos)}, {where}: {HuntTexts.Creatures(spawned.Count)} ур.{level} ({composition}), " +
                                $"метка {tag}, зоны {Zones(SiegePlanner.ZonesInCircle(camp.Pos.x, camp.Pos.z, Plugin.SiegeRestoreRadius.Value))}; " +
                                $"срок {hours:0.##} ч.");
-            var message = HuntTexts.SiegeStarted(spawned.Count, Math.Max(5, BountyCatalog.TierOf(World.BiomeAt(camp.Pos))), hours);
+            var message = HuntTexts.SiegeStarted(spawned.Count, Math.Max(SiegeTier, BountyCatalog.TierOf(World.BiomeAt(camp.Pos))), hours);
             World.MessageAll(message);
             World.Chat(camp.Pos, message);
             return null;

@@ -90,7 +90,7 @@ namespace BountyHunt
             SiegeMaxDistance = Config.Bind("Siege", "MaxDistance", 2000f, "Дальше всего лагерь от выбранного игрока, м.");
             SiegeMinCount = Config.Bind("Siege", "MinCount", 30, "Наименьшее число существ осады.");
             SiegeMaxCount = Config.Bind("Siege", "MaxCount", 50, "Наибольшее число существ осады.");
-            SiegeMix = Config.Bind("Siege", "Mix", "GoblinBrute:2,GoblinShaman:1,Goblin:3",
+            SiegeMix = Config.Bind("Siege", "Mix", SiegePlanner.DefaultMix,
                 "Состав осады: Существо:вес через запятую; существа, которых нет в игре, пропускаются.");
             SiegeLevel = Config.Bind("Siege", "Level", 3, "Уровень существ осады (3 — две звезды).");
             SiegeSpreadRadius = Config.Bind("Siege", "SpreadRadius", 26f,

@@ -31,9 +31,9 @@ namespace BountyHunt.Core
 
         public static string SiegeStarted(int count, int tier, double hours)
         {
-            // Tier is clamped to 0–8 before indexing the biome names.
+            // Tier is clamped to 0..MaxTier before indexing the biome names.
             return string.Format("Охота: фулинги собрались в лагере — {0} {1} ({2}). ",
-                       count, Warriors(count), BountyCatalog.BiomeNames[Math.Max(0, Math.Min(tier, 8))])
+                       count, Warriors(count), BountyCatalog.BiomeNames[Math.Max(0, Math.Min(tier, BountyCatalog.MaxTier))])
                  + "Метка на карте, срок " + Hours(hours) + ".";
         }
 
