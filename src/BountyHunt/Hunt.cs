@@ -8,6 +8,7 @@ using BountyHunt.Core;
 using Elralix.Admin;
 using Elralix.Chronicle;
 using Elralix.Clock;
+using Elralix.Zones;
 using UnityEngine;
 
 namespace BountyHunt
@@ -591,7 +592,7 @@ namespace BountyHunt
                     Kind = "hunt",
                     Id = _state.Leader,
                     Result = won ? "victory" : "escaped",
-                    Players = players.Select(id2 => new ChroniclePlayer(id2, Names.TryGetValue(id2, out var s) ? s : "")).ToList(),
+                    Players = players.Select(id => new ChroniclePlayer(id, Names.TryGetValue(id, out var s) ? s : "")).ToList(),
                 };
                 ChronicleFile.Append(ChronicleFile.PathFor(Paths.ConfigPath, ZNet.instance.GetWorldName()), entry);
             }
@@ -828,7 +829,7 @@ namespace BountyHunt
             _lastNearAt = 0;
             LastCharacter.Clear();
             _lastStrikeAt = 0;
-            _strikePrint = Single.NaN;
+            _strikePrint = float.NaN;
             _nextSiegePing = 0;
             _lastWait = "";
             Save();
@@ -925,7 +926,7 @@ namespace BountyHunt
             // event repeats.
             _state.Killed = Math.Min(_state.Total, _state.Killed + 1);
             Save();
-            Plugin.Log.LogInfo($"Охота: существо осады {Elralix.Zones.ZoneReset.PrefabName(zdo)} погибло — {_state.Killed} из {_state.Total} " +
+            Plugin.Log.LogInfo($"Охота: существо осады {ZoneReset.PrefabName(zdo)} погибло — {_state.Killed} из {_state.Total} " +
                                $"(ударивших игроков {zdo.GetInt(ZDOVars.s_attackers, 0)}).");
             SiegeMarks(new List<ZDO> { zdo });
         }
@@ -1035,22 +1036,22 @@ namespace BountyHunt
                 if (Resetting.ContainsKey(r)) { CompleteRestore(r); continue; }
                 // Player zones are computed only when a restore needs them, and at most once per
                 // pass.
-                var players1 = players ?? (players = World.Players().Select(p => SiegePlanner.ZoneOf(p.Pos.x, p.Pos.z)).ToList());
+                players ??= World.Players().Select(p => SiegePlanner.ZoneOf(p.Pos.x, p.Pos.z)).ToList();
                 // Only zones the world has already generated are checked and reset.
-                var generated = r.Zones.Select(ToZone).Where(Elralix.Zones.ZoneReset.IsGenerated).ToList();
+                var generated = r.Zones.Select(ToZone).Where(ZoneReset.IsGenerated).ToList();
                 ZDO blocker = null;
-                switch (SiegePlanner.Decide(RealClock.Now, r, players1, Mathf.Max(0, Plugin.SiegeRestoreClearZones.Value), () =>
-                    { var block = Elralix.Zones.ZoneReset.Check(generated, IsTreasure, out blocker);
-                      return block == Elralix.Zones.ZoneBlock.Wait ? RestoreBlock.Wait : block == Elralix.Zones.ZoneBlock.Keep ? RestoreBlock.Keep : RestoreBlock.None; }))
+                switch (SiegePlanner.Decide(RealClock.Now, r, players, Mathf.Max(0, Plugin.SiegeRestoreClearZones.Value), () =>
+                    { var block = ZoneReset.Check(generated, IsTreasure, out blocker);
+                      return block == ZoneBlock.Wait ? RestoreBlock.Wait : block == ZoneBlock.Keep ? RestoreBlock.Keep : RestoreBlock.None; }))
                 {
                     case RestoreStep.WaitPlayers: LogWait(r, "players", "Охота: восстановление лагеря " + Zones(r.Zones) + " ждёт, пока рядом нет игроков."); break;
                     case RestoreStep.WaitThings:
-                        var thing = blocker == null ? "?" : IsTreasure(blocker) ? "клад" : Elralix.Zones.ZoneReset.PrefabName(blocker);
+                        var thing = blocker == null ? "?" : IsTreasure(blocker) ? "клад" : ZoneReset.PrefabName(blocker);
                         LogWait(r, "things:" + thing, "Охота: восстановление лагеря " + Zones(r.Zones) + " ждёт — в его зонах " + thing + " (" + Round(blocker?.GetPosition() ?? Vector3.zero) + "); попробую позже."); break;
                     case RestoreStep.Cancel:
                         var removed = RemoveSiegeMobs(new Vector3((float)r.X, 0f, (float)r.Z), r.Tag, ByIds(r.Mobs, r.Tag));
                         Plugin.Log.LogWarning("Охота: восстановление лагеря " + Zones(r.Zones) + " отменено — в его зонах вещи игроков " +
-                                           "(" + (blocker == null ? "?" : Elralix.Zones.ZoneReset.PrefabName(blocker)) + " в " + Round(blocker?.GetPosition() ?? Vector3.zero) + "); " +
+                                           "(" + (blocker == null ? "?" : ZoneReset.PrefabName(blocker)) + " в " + Round(blocker?.GetPosition() ?? Vector3.zero) + "); " +
                                            "убрано " + HuntTexts.Creatures(removed) + " осады.");
                         DropRestore(r); break;
                     case RestoreStep.Reset: StartRestore(r, generated); break;
@@ -1064,7 +1065,7 @@ namespace BountyHunt
                 Plugin.Log.LogError($"Охота: ошибка восстановления лагеря {Zones(r.Zones)} — снят с очереди: {e}");
                 List<Vector2s> zones;
                 if (ResetZones.TryGetValue(r, out zones))
-                    foreach (var zone in zones) try { Elralix.Zones.ZoneReset.Unregister(zone); }
+                    foreach (var zone in zones) try { ZoneReset.Unregister(zone); }
                         catch (Exception e2) { Plugin.Log.LogError($"Охота: зона {zone.x},{zone.y} не снята с учёта: {e2.Message}"); }
                 DropRestore(r);
             }
@@ -1083,7 +1084,7 @@ namespace BountyHunt
             var mobs = removed > 0 ? $", существ осады {removed}" : "";
             // If the camp's zone or none of its zones were ever generated, there is nothing to
             // rebuild. Leftover siege creatures are still removed.
-            if (!Elralix.Zones.ZoneReset.IsGenerated(ZoneSystem.GetZone(at)) || generated.Count == 0)
+            if (!ZoneReset.IsGenerated(ZoneSystem.GetZone(at)) || generated.Count == 0)
             {
                 Plugin.Log.LogInfo($"Охота: лагерь {Zones(r.Zones)} ещё не строился — восстанавливать нечего{mobs}.");
                 DropRestore(r);
@@ -1093,29 +1094,29 @@ namespace BountyHunt
             // can still unregister them.
             ResetZones[r] = generated;
             Resetting[r] = Time.time;
-            var destroyed = Elralix.Zones.ZoneReset.DestroyAll(generated, IsTreasure);
+            var destroyed = ZoneReset.DestroyAll(generated, IsTreasure);
             Plugin.Log.LogInfo($"Охота: восстановление лагеря {Zones(r.Zones)} — зон {generated.Count}, удалено объектов {destroyed}{mobs}.");
         }
 
         static void CompleteRestore(SiegeRestore r)
         {
             var zones = ResetZones[r];
-            var left = Elralix.Zones.ZoneReset.Remaining(zones, IsTreasure);
+            var left = ZoneReset.Remaining(zones, IsTreasure);
             // For ResetWaitSeconds (30 s of Unity time) after the reset starts, remaining objects
             // are destroyed again on each tick. After that, whatever remains is only logged.
             if (left.Count > 0 && Time.time - Resetting[r] < ResetWaitSeconds)
             {
                 // Пока не вышло время ожидания, оставшиеся объекты удаляются повторно.
-                foreach (var zdo in left) Elralix.Zones.ZoneReset.Destroy(zdo);
+                foreach (var zdo in left) ZoneReset.Destroy(zdo);
                 return;
             }
             if (left.Count > 0)
             {
-                var remains = string.Join(", ", left.GroupBy(Elralix.Zones.ZoneReset.PrefabName).Select(g => $"{g.Key} ×{g.Count()}"));
+                var remains = string.Join(", ", left.GroupBy(ZoneReset.PrefabName).Select(g => $"{g.Key} ×{g.Count()}"));
                 Plugin.Log.LogWarning($"Охота: после очистки лагеря осталось объектов {left.Count}: {remains}.");
             }
             // Unregistering the zones lets the game generate them again on the next visit.
-            foreach (var zone in zones) Elralix.Zones.ZoneReset.Unregister(zone);
+            foreach (var zone in zones) ZoneReset.Unregister(zone);
             Plugin.Log.LogInfo($"Охота: лагерь восстановлен — зоны {string.Join("; ", zones.Select(z => $"{z.x},{z.y}"))}; заново построится при следующем визите.");
             DropRestore(r);
         }

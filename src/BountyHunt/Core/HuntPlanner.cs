@@ -94,7 +94,7 @@ namespace BountyHunt.Core
               "defeated_fader" };
 
         // Самый высокий открытый уровень.
-        public static int OpenTier(System.Collections.Generic.ICollection<string> worldKeys)
+        public static int OpenTier(ICollection<string> worldKeys)
         {
             // Every key is checked, not only consecutive ones: having only defeated_dragon opens
             // tier 5 even without the earlier keys.

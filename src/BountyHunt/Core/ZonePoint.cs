@@ -22,7 +22,7 @@ namespace BountyHunt.Core
 
         public override bool Equals(object obj)
         {
-            return obj is ZonePoint && Equals((ZonePoint)obj);
+            return obj is ZonePoint other && Equals(other);
         }
 
         public override int GetHashCode()
