@@ -247,36 +247,36 @@ namespace BountyHunt
         static List<ZDO>[] _bySector;
         static readonly Splatform.PlatformUserID ServerUser = new Splatform.PlatformUserID("Steam_0");
         public const string TagKey = "elralix.BountyHunt.tag";
-        static System.Reflection.FieldInfo _ewpSkip;
-        static bool _ewpChecked;
+        static System.Reflection.FieldInfo _expandWorldSkip;
+        static bool _expandWorldChecked;
 
         public static double Now => ZNet.instance.GetTimeSeconds();
 
-        public static List<World.PlayerInfo> Players()
+        public static List<PlayerInfo> Players()
         {
-            var list = new List<World.PlayerInfo>();
+            var list = new List<PlayerInfo>();
             foreach (var peer in ZNet.instance.GetPeers())
             {
                 // Peers that have no character yet are skipped.
                 var zdo = peer.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
                 if (zdo != null)
-                    list.Add(new World.PlayerInfo { Peer = peer,
+                    list.Add(new PlayerInfo { Peer = peer,
                         PlayerId = zdo.GetLong(ZDOVars.s_playerID), Pos = zdo.GetPosition() });
             }
             return list;
         }
 
-        public static float DistanceXZ(UnityEngine.Vector3 a, UnityEngine.Vector3 b)
+        public static float DistanceXZ(Vector3 a, Vector3 b)
         {
             return Utils.DistanceXZ(a, b);
         }
 
-        public static string BiomeAt(UnityEngine.Vector3 pos) => WorldGenerator.instance.GetBiome(pos).ToString();
+        public static string BiomeAt(Vector3 pos) => WorldGenerator.instance.GetBiome(pos).ToString();
 
         /// <summary>
         /// Positions at 1000 m and above are treated as not on the surface.
         /// </summary>
-        public static bool OnSurface(UnityEngine.Vector3 pos) => pos.y < 1000f;
+        public static bool OnSurface(Vector3 pos) => pos.y < 1000f;
 
         public static bool DryLand(float x, float z, out float height)
         {
@@ -297,7 +297,7 @@ namespace BountyHunt
 
         // Есть ли в зоне точки и соседних зонах следы игроков: постройки, игроки, надгробия,
         // стойки с предметом, приручённые существа.
-        public static bool NearPlayerThings(UnityEngine.Vector3 pos)
+        public static bool NearPlayerThings(Vector3 pos)
         {
             var zone = ZoneSystem.GetZone(pos);
             for (var dx = -1; dx <= 1; dx++)
@@ -329,7 +329,7 @@ namespace BountyHunt
         }
 
         // Рядом ли точка (до 6 зон) с занятыми слотами MinePortal этого мира.
-        public static bool NearTrial(UnityEngine.Vector3 pos)
+        public static bool NearTrial(Vector3 pos)
         {
             // Characters that are illegal in file names are dropped from the world name so it can
             // be used in the slots file name.
@@ -384,23 +384,23 @@ namespace BountyHunt
             return kind;
         }
 
-        static System.Reflection.FieldInfo EwpSkip
+        static System.Reflection.FieldInfo ExpandWorldSkip
         {
             get
             {
-                if (!_ewpChecked)
+                if (!_expandWorldChecked)
                 {
-                    _ewpChecked = true;
+                    _expandWorldChecked = true;
                     var type = AccessTools.TypeByName("ExpandWorld.Prefab.HandleCreated");
-                    _ewpSkip = type == null ? null : AccessTools.Field(type, "Skip");
+                    _expandWorldSkip = type == null ? null : AccessTools.Field(type, "Skip");
                 }
-                return _ewpSkip;
+                return _expandWorldSkip;
             }
         }
 
         public static bool CanBeNamed(string prefabName) => ZNetScene.instance.GetPrefab(prefabName) is GameObject prefab && prefab.GetComponent<Tameable>() == null;
 
-        public static ZDO CreateCreature(string prefabName, UnityEngine.Vector3 pos, int level, string tag, string name = null)
+        public static ZDO CreateCreature(string prefabName, Vector3 pos, int level, string tag, string name = null)
         {
             var prefab = ZNetScene.instance.GetPrefab(prefabName);
             var view = prefab.GetComponent<ZNetView>();
@@ -408,24 +408,24 @@ namespace BountyHunt
             ZDO zdo;
             // The ExpandWorld skip flag is set around our own ZDO creation and put back
             // afterwards. If the field has no value, it is left set.
-            var casterSkip = EwpSkip?.GetValue(null);
+            var previousSkip = ExpandWorldSkip?.GetValue(null);
             try
             {
-                EwpSkip?.SetValue(null, true);
+                ExpandWorldSkip?.SetValue(null, true);
                 zdo = ZDOMan.instance.CreateNewZDO(pos, prefabHash);
             }
             finally
             {
-                if (casterSkip != null)
-                    EwpSkip.SetValue(null, casterSkip);
+                if (previousSkip != null)
+                    ExpandWorldSkip.SetValue(null, previousSkip);
             }
             zdo.Persistent = view.m_persistent;
             zdo.Type = view.m_type;
             zdo.Distant = view.m_distant;
             zdo.SetPrefab(prefabHash);
-            zdo.SetRotation(UnityEngine.Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+            zdo.SetRotation(Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             // Levels below 1 are raised to 1.
-            zdo.Set(ZDOVars.s_level, UnityEngine.Mathf.Max(level, 1));
+            zdo.Set(ZDOVars.s_level, Mathf.Max(level, 1));
             zdo.Set(ZDOVars.s_patrolPoint, pos);
             zdo.Set(ZDOVars.s_patrol, true);
             zdo.Set(TagKey, tag);
@@ -436,7 +436,7 @@ namespace BountyHunt
         }
 
         // Объекты с тегом вокруг, в радиусе (зон) от around.
-        public static List<ZDO> Tagged(UnityEngine.Vector3 around, int zones, string key, string value)
+        public static List<ZDO> Tagged(Vector3 around, int zones, string key, string value)
         {
             // Found is a shared buffer, cleared on every call; the result is a new list, so
             // callers may keep it.
@@ -464,13 +464,13 @@ namespace BountyHunt
             ZRoutedRpc.instance.InvokeRoutedRPC(peerUid, "ShowMessage", (int)MessageHud.MessageType.Center, text);
         }
 
-        public static void Chat(UnityEngine.Vector3 pos, string text)
+        public static void Chat(Vector3 pos, string text)
         {
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ChatMessage", pos, (int)Talker.Type.Normal,
                 new UserInfo { Name = "Охота", UserId = ServerUser }, text);
         }
 
-        public static void Ping(UnityEngine.Vector3 pos, string name)
+        public static void Ping(Vector3 pos, string name)
         {
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ChatMessage", pos, (int)Talker.Type.Ping,
                 new UserInfo { Name = name, UserId = ServerUser }, "");
@@ -480,7 +480,7 @@ namespace BountyHunt
         {
             public ZNetPeer Peer;
             public long PlayerId;
-            public UnityEngine.Vector3 Pos;
+            public Vector3 Pos;
         }
     }
 }
